@@ -74,6 +74,10 @@ public sealed class Port
 
     public string UpdateRepo => Settings.Get("update_repo", "bririlor/Wario-Land-Shake-It-Native-PC");
 
+    /// <summary>Base addresses of the raw files and of the site with archives and releases.</summary>
+    public string RawUrl => Settings.Get("raw_url", "https://raw.githubusercontent.com/");
+    public string WebUrl => Settings.Get("web_url", "https://github.com/");
+
     /// <summary>The game executable exists in Play/.</summary>
     public bool GameBuilt => File.Exists(GameExe);
     public bool IsInstalled()
@@ -161,7 +165,7 @@ public sealed class Port
             : name;
     }
 
-    public void BackupSaves()
+    public void BackupSaves(string? keep = null)
     {
         try
         {
@@ -170,7 +174,7 @@ public sealed class Port
             var dst = Path.Combine(BackupDir, DateTime.Now.ToString("yyyyMMdd_HHmmss"));
             CopyDir(src, dst);
 
-            foreach (var old in ListBackups().Skip(10))
+            foreach (var old in ListBackups().Skip(10).Where(d => d != keep))
                 try { Directory.Delete(old, true); } catch { }
         }
         catch { }
@@ -178,7 +182,7 @@ public sealed class Port
 
     public void RestoreBackup(string backup)
     {
-        BackupSaves();
+        BackupSaves(backup);
         var dst = SaveDir();
         Directory.CreateDirectory(dst);
         foreach (var f in Directory.GetFiles(dst)) File.Delete(f);

@@ -33,9 +33,9 @@ public static class Updates
     public static string? OwnExe => Environment.ProcessPath;
 
     /// <summary>The remote version.json, or null if it can't be reached.</summary>
-    public static async Task<string?> FetchRemoteManifest(string repo)
+    public static async Task<string?> FetchRemoteManifest(Port port)
     {
-        try { return await Http.GetStringAsync("https://raw.githubusercontent.com/" + repo + "/main/version.json"); }
+        try { return await Http.GetStringAsync(port.RawUrl + port.UpdateRepo + "/main/version.json"); }
         catch { return null; }
     }
 
@@ -57,7 +57,7 @@ public static class Updates
         var tmp = Path.Combine(Path.GetTempPath(), "WarioRecomp-update.zip");
         try
         {
-            await DownloadFile("https://github.com/" + port.UpdateRepo + "/archive/refs/heads/main.zip", tmp);
+            await DownloadFile(port.WebUrl + port.UpdateRepo + "/archive/refs/heads/main.zip", tmp);
             return await Task.Run(() => ApplyZip(port.Root!, tmp));
         }
         finally { try { File.Delete(tmp); } catch { } }
@@ -122,7 +122,7 @@ public static class Updates
         var old = OldExePath(self);
         try
         {
-            await DownloadFile("https://github.com/" + port.UpdateRepo + "/releases/download/v" + ver + "/" + Platform.LauncherAssetName, fresh);
+            await DownloadFile(port.WebUrl + port.UpdateRepo + "/releases/download/v" + ver + "/" + Platform.LauncherAssetName, fresh);
             var head = new byte[4];
             using (var f = File.OpenRead(fresh)) f.ReadExactly(head, 0, 4);
             var isApp = Platform.IsWindows ? head[0] == 0x4D && head[1] == 0x5A

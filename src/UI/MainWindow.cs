@@ -1489,7 +1489,7 @@ namespace WarioLauncher.UI
             // Skipped without a port root, before installation, or when auto_update is off. A
             // failed fetch, an equal or older version, or a running build end it silently.
             if (_port.Root == null || !_port.IsInstalled() || !Ls.GetBool("auto_update", true)) return;
-            string manifest = await Updates.FetchRemoteManifest(_port.UpdateRepo);
+            string manifest = await Updates.FetchRemoteManifest(_port);
             if (manifest == null || Port.Ver(Port.JsonField(manifest, "version")) <= _port.CodeVersion || Building) return;
             if (await Dialogs.Ask(this, Loc.T("Hay una versión nueva: ", "A new version is available: ") + Port.JsonField(manifest, "version") + "\n\n"
                                         + Loc.T("¿Abrir la página de instalación para actualizar?", "Open the Install page to update?")))
@@ -1499,7 +1499,7 @@ namespace WarioLauncher.UI
         private async void CheckAndUpdate()
         {
             if (Building || _port.Root == null) return;
-            string manifest = await Updates.FetchRemoteManifest(_port.UpdateRepo);
+            string manifest = await Updates.FetchRemoteManifest(_port);
             if (manifest == null)
             {
                 await Dialogs.Info(this, Loc.T("No se pudo consultar las actualizaciones (¿sin internet?).", "Could not check for updates (offline?)."));
