@@ -886,7 +886,7 @@ namespace WarioLauncher
             catch (Exception ex) { MessageBox.Show(this, ex.Message, Text); }
         }
 
-        private static void OpenFolder(string dir)
+        internal static void OpenFolder(string dir)
         {
             try { Directory.CreateDirectory(dir); Process.Start(new ProcessStartInfo("explorer.exe", "\"" + dir + "\"") { UseShellExecute = true }); }
             catch { }
@@ -949,6 +949,8 @@ namespace WarioLauncher
         // ---------------- Updates ----------------
 
         private string UpdateRepo { get { return _ls.Get("update_repo", "bririlor/Wario-Land-Shake-It-Native-PC"); } }
+        private string RawUrl { get { return _ls.Get("raw_url", "https://raw.githubusercontent.com/"); } }
+        private string WebUrl { get { return _ls.Get("web_url", "https://github.com/"); } }
         private string LocalManifest { get { return _root != null ? Path.Combine(_root, "version.json") : null; } }
         private string BuiltFile { get { return Path.Combine(_playDir, "built_version.txt"); } }
 
@@ -1008,7 +1010,7 @@ namespace WarioLauncher
 
         private System.Threading.Tasks.Task<string> FetchRemoteManifest()
         {
-            string url = "https://raw.githubusercontent.com/" + UpdateRepo + "/main/version.json";
+            string url = RawUrl + UpdateRepo + "/main/version.json";
             return System.Threading.Tasks.Task.Run(() => { try { using (WebClient c = NewClient()) return c.DownloadString(url); } catch { return null; } });
         }
 
@@ -1047,7 +1049,7 @@ namespace WarioLauncher
         {
             if (_running != null && !_running.HasExited) { MessageBox.Show(this, Loc.T("Cierra el juego antes de actualizar.", "Close the game before updating."), Text); return; }
             Cursor = Cursors.WaitCursor;
-            string url = "https://github.com/" + UpdateRepo + "/archive/refs/heads/main.zip";
+            string url = WebUrl + UpdateRepo + "/archive/refs/heads/main.zip";
             string tmp = Path.Combine(Path.GetTempPath(), "WarioRecomp-update.zip");
             Task.Run(() =>
             {
@@ -1090,7 +1092,7 @@ namespace WarioLauncher
             string backup = Path.Combine(dir, "WarioLauncher.old.exe");
             try
             {
-                string asset = "https://github.com/" + UpdateRepo + "/releases/download/v" + want + "/WarioLauncher.exe";
+                string asset = WebUrl + UpdateRepo + "/releases/download/v" + want + "/WarioLauncher.exe";
                 using (WebClient c = NewClient()) c.DownloadFile(asset, staged);
                 byte[] head = new byte[2]; using (FileStream fs = File.OpenRead(staged)) fs.Read(head, 0, 2);
                 if (new FileInfo(staged).Length < 100000 || head[0] != 'M' || head[1] != 'Z') throw new InvalidDataException("not an executable");
