@@ -1117,7 +1117,7 @@ namespace WarioLauncher
         private int ApplyZip(string zipPath)
         {
             int count = 0;
-            string root = Path.GetFullPath(_root) + Path.DirectorySeparatorChar;
+            string root = Path.GetFullPath(_root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             using (var z = System.IO.Compression.ZipFile.OpenRead(zipPath))
                 foreach (var entry in z.Entries)
                 {

@@ -5,7 +5,8 @@
 # build writes into Play/), version.json (1.2.0), Play/UserData/. --built adds what a previous build leaves: the game
 # stand-in in Play/, game/main.dol (a few bytes of ours, not the game's file), generated/, nb-linux/, nb-win/.
 # --fail makes tools/fail (the build then fails). --launcher-a copies A's build output into DIR/launcher/;
-# --launcher-b copies B's files into DIR itself and puts the PowerShell stand-in there (start B from DIR); --ps puts
+# --launcher-b copies B's files into DIR itself and puts the PowerShell stand-in there (start B from DIR) and in DIR/Play
+# (where B starts itself again after a self-update); --ps puts
 # it into PS_DIR. Mono 6.8 (no MONO_IOMAP) starts the relative WindowsPowerShell\v1.0\powershell.exe only when the
 # current directory holds a file of that very name (backslashes in it) AND WindowsPowerShell/v1.0/powershell.exe,
 # which is the one it runs: both are written.
@@ -50,7 +51,7 @@ if [ $built = 1 ]; then
 fi
 if [ -n "$a" ]; then mkdir -p "$dir/launcher"; cp -a "$a/." "$dir/launcher/"; fi
 [ -n "$b" ] && cp -a "$b/." "$dir/"
-for d in ${b:+"$dir"} ${ps:+"$ps"}; do
+for d in ${b:+"$dir" "$dir/Play"} ${ps:+"$ps"}; do
   mkdir -p "$d" && cp -r "$stubs/ps/WindowsPowerShell" "$d/"
   cp "$stubs/ps/WindowsPowerShell/v1.0/powershell.exe" "$d/WindowsPowerShell\\v1.0\\powershell.exe"
 done

@@ -19,21 +19,34 @@ public abstract class H : IDisposable
         UD = Path.Combine(Play, "UserData"), Cfg = Path.Combine(UD, "Config.toml"), Ini = Path.Combine(UD, "launcher.ini");
     protected MainForm F;
 
+    // Mono gives the exe, started itself, a BaseDirectory ending in '/' (MainForm.BaseDir keeps it); xunit's domain has none.
+    static H()
+    {
+        ((AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.NonPublic | BindingFlags.Instance)
+            .GetValue(AppDomain.CurrentDomain)).ApplicationBase = Root.TrimEnd('/') + "/";
+    }
+
     protected H()
     {
-        foreach (string d in new[] { "Play", "tools" }) if (Directory.Exists(Path.Combine(Root, d))) Directory.Delete(Path.Combine(Root, d), true);
+        foreach (string d in new[] { "Play", "tools", "game", "generated", "nb-win", "nb-linux", "build-logs" }) if (Directory.Exists(Path.Combine(Root, d))) Directory.Delete(Path.Combine(Root, d), true);
         Directory.CreateDirectory(Path.Combine(Root, "tools"));
         File.WriteAllText(Path.Combine(Root, "tools", "build-wario.ps1"), "# marks the test output as the port folder\n");
         File.WriteAllText(Path.Combine(Root, "version.json"), "{ \"version\": \"1.2.3\" }");
         Directory.CreateDirectory(UD);
     }
 
-    public void Dispose() { if (F != null) F.Dispose(); }
+    public virtual void Dispose() { if (F != null) F.Dispose(); }
 
     protected static void Pump(int ms = 50)
     {
         DateTime end = DateTime.Now.AddMilliseconds(ms);
         do { Application.DoEvents(); Thread.Sleep(5); } while (DateTime.Now < end);
+    }
+
+    protected static void Until(Func<bool> done, int ms = 30000)
+    {
+        DateTime end = DateTime.Now.AddMilliseconds(ms);
+        while (!done() && DateTime.Now < end) Pump(20);
     }
 
     protected MainForm Open() { F = new MainForm(); F.Show(); Pump(); return F; }
@@ -71,7 +84,8 @@ public abstract class H : IDisposable
 
     protected static void Pick(ComboBox c, string label) { c.SelectedItem = c.Items.Cast<Choice>().First(x => x.Label == label); Pump(); }
 
-    // Runs act and answers each message box it shows with the next answer (OK when none left); returns their texts.
+    // Runs act and answers each message box it shows with the next answer (OK when none left), waiting until each
+    // answer was given; returns their texts.
     protected static List<string> Answer(Action act, params DialogResult[] answers)
     {
         List<string> said = new List<string>();
@@ -86,7 +100,7 @@ public abstract class H : IDisposable
             box.DialogResult = said.Count <= answers.Length ? answers[said.Count - 1] : DialogResult.OK;
         };
         t.Start();
-        try { act(); Pump(); } finally { t.Dispose(); }
+        try { act(); Until(() => said.Count >= answers.Length); Pump(); } finally { t.Dispose(); }
         return said;
     }
 

@@ -1,5 +1,5 @@
 // One test per job of B (JOBS.md 1, 2, 11-18), then its rules: refusals in the Controls table, backups, the old
-// TomlFile, disc import refusing another game.
+// TomlFile. Jobs on the host stand-ins (build, disc import, updates) are in Host.cs.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -194,19 +194,5 @@ public class Jobs : H
         t.Remove("audio", "volume");
         t.Save();
         Assert.Equal("# top\r\n[video]\r\nvsync = false\r\ngpu_compat = 1\r\n\r\n[mods]\r\nx = 'a # b'\r\n\r\n[audio]\r\n", Read(Cfg));
-    }
-
-    [Fact]
-    public void DiscImport_OtherGameRefusedByName_NothingExtracted()
-    {
-        string nod = Path.Combine(Play, "nodtool");
-        File.WriteAllText(nod, "#!/bin/sh\necho 'Game ID: RMGE01'\n");
-        System.Diagnostics.Process.Start("chmod", "+x " + nod).WaitForExit();
-        Open();
-        string data = "x";
-        List<string> said = Answer(() => data = DiscImport.Run(F, Play, "/dev/null", UD));
-        Assert.Null(data);
-        Assert.Equal(new[] { "This disc is RMGE01. The port is for US Wario Land: Shake It! (RWLE01)." }, said);
-        Assert.False(Directory.Exists(Path.Combine(UD, "DATA")));
     }
 }
