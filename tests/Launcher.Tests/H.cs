@@ -44,6 +44,12 @@ public static class H
         File.WriteAllText(Path.Combine(Root, "version.json"), "{ \"version\": \"1.2.3\" }");
         Directory.CreateDirectory(Play("UserData"));
         if (built) File.WriteAllText(Play("WarioRecomp"), "");
+        return Show();
+    }
+
+    /// <summary>The window of the port at Root.</summary>
+    public static MainWindow Show()
+    {
         AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", Path.Combine(Root, "launcher") + "/");
         var w = new MainWindow();
         w.Show();
@@ -74,11 +80,11 @@ public static class H
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>Waits for the window's dialog, presses its button and returns its text.</summary>
+    /// <summary>Waits for the window's dialog with that button (not a Progress one), presses it and returns its text.</summary>
     public static string Answer(Window w, string button)
     {
-        Until(() => w.OwnedWindows.Count > 0);
-        var d = w.OwnedWindows[^1];
+        Window d = null;
+        Until(() => (d = w.OwnedWindows.LastOrDefault(o => o.GetLogicalDescendants().OfType<Button>().Any(b => b.Content as string == button))) != null);
         var text = d.GetLogicalDescendants().OfType<TextBlock>().First().Text!;
         Click(d, button);
         Until(() => !w.OwnedWindows.Contains(d));

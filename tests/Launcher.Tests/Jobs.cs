@@ -44,6 +44,7 @@ public class Jobs
         Row<ComboBox>(home, "Intro").SelectedIndex = 1;
         Assert.True(File.Exists(Play("short_intro.txt")));
         Assert.EndsWith("short intro", Status(w));
+        w.CaptureRenderedFrame(); // one tick may still show the frame before the page change: the second shows it
         using var fb = w.CaptureRenderedFrame()!.Lock(); // no banner image: the drawn curtain, violet at its top left
         var px = BitConverter.GetBytes(System.Runtime.InteropServices.Marshal.ReadInt32(fb.Address + 4 * fb.RowBytes + 224 * 4));
         Array.Sort(px); // (70, 26, 110) in either byte order
