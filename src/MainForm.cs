@@ -836,7 +836,7 @@ namespace WarioLauncher
                     if (!string.Equals(old, keep, StringComparison.OrdinalIgnoreCase))
                         try { Directory.Delete(old, true); } catch { }
             }
-            catch { }
+            catch { if (keep != null) throw; }   // a restore does not go on without its copy of the current saves
         }
 
         private void RestoreBackup(string backup)

@@ -177,7 +177,7 @@ public sealed class Port
             foreach (var old in ListBackups().Skip(10).Where(d => d != keep))
                 try { Directory.Delete(old, true); } catch { }
         }
-        catch { }
+        catch { if (keep != null) throw; } // a restore does not go on without its copy of the current saves
     }
 
     public void RestoreBackup(string backup)

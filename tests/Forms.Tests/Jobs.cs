@@ -185,6 +185,18 @@ public class Jobs : H
     }
 
     [Fact]
+    public void Game_Restore_StopsWhenTheSafetyCopyFails()
+    {
+        Backups();
+        // A file where the safety copy's folder must go makes that copy fail.
+        for (int s = 0; s < 5; s++) File.WriteAllText(Path.Combine(UD, "SaveBackups", DateTime.Now.AddSeconds(s).ToString("yyyyMMdd_HHmmss")), "");
+        Control p = Page("BuildGame");
+        Pick(Row<DarkCombo>(p, "Backups")[0], "2020-01-10  12:00:00");
+        Assert.NotEqual("Saves restored.", Answer(() => Btn(p, "Restore").PerformClick(), DialogResult.Yes)[1]);
+        Assert.Equal("now", File.ReadAllText(Path.Combine(UD, "NAND", "title", "00010000", "52574c45", "data", "save.bin")));
+    }
+
+    [Fact]
     public void TomlFile_EditKeepsOtherLinesAndComments()
     {
         File.WriteAllText(Cfg, "# top\n[video]\nvsync = true # on\n\n[mods]\nx = 'a # b'\n\n[audio]\nvolume = 0.5\n");
@@ -194,5 +206,8 @@ public class Jobs : H
         t.Remove("audio", "volume");
         t.Save();
         Assert.Equal("# top\r\n[video]\r\nvsync = false\r\ngpu_compat = 1\r\n\r\n[mods]\r\nx = 'a # b'\r\n\r\n[audio]\r\n", Read(Cfg));
+        t.SetString("paths", "dvd_root", "a\r\nb");
+        t.Save();
+        Assert.Equal("a\r\nb", new TomlFile(Cfg).GetString("paths", "dvd_root"));
     }
 }

@@ -22,6 +22,9 @@ public class Rules
         t.Save();
         Assert.Equal("# mine\n[video]\nvsync = false\nwidth = 5 # px\nmode = \"a\\\"b\"\n\n[audio]\n\n[game]\nx = 2\n", File.ReadAllText(f).Replace("\r\n", "\n"));
         Assert.Equal("a\"b", new TomlFile(f).GetString("video", "mode"));
+        t.SetString("paths", "dvd_root", "a\r\nb");
+        t.Save();
+        Assert.Equal("a\r\nb", new TomlFile(f).GetString("paths", "dvd_root"));
     }
 
     [Fact]
@@ -57,6 +60,11 @@ public class Rules
         var port = new Port(Tmp());
         for (int i = 0; i < 10; i++) Write(Path.Combine(port.BackupDir, $"20200101_0000{i:00}", "save.bin"), "old" + i);
         Write(Path.Combine(port.SaveDir(), "save.bin"), "now");
+        // A file where the safety copy's folder must go makes that copy fail: the restore stops and the saves stay.
+        var blocks = Enumerable.Range(0, 5).Select(s => Write(Path.Combine(port.BackupDir, DateTime.Now.AddSeconds(s).ToString("yyyyMMdd_HHmmss")), "")).ToList();
+        Assert.ThrowsAny<IOException>(() => port.RestoreBackup(port.ListBackups()[^1]));
+        Assert.Equal("now", File.ReadAllText(Path.Combine(port.SaveDir(), "save.bin")));
+        blocks.ForEach(File.Delete);
         var oldest = port.ListBackups()[^1];
         port.RestoreBackup(oldest);
         Assert.Equal("old0", File.ReadAllText(Path.Combine(port.SaveDir(), "save.bin")));
