@@ -299,7 +299,7 @@ namespace WarioLauncher
                                      ForeColor = Theme.Muted, Font = Theme.UI(8.5F), Padding = new Padding(14, 0, 0, 0), TextAlign = ContentAlignment.MiddleLeft };
             _play = new FlatBtn(Loc.T("JUGAR", "PLAY"), true) { Dock = DockStyle.Right, Width = Dpi.S(230) };
             _play.Click += (s, e) => Play();
-            _play.Enabled = !Building;
+            _play.Enabled = !Building && (_running == null || _running.HasExited);
             _status.Dock = DockStyle.Fill;
             _status.ForeColor = Theme.Muted;
             _status.TextAlign = ContentAlignment.MiddleLeft;
@@ -319,7 +319,7 @@ namespace WarioLauncher
             if (!installed && index != InstallPageIndex && index != InstallPageIndex + 1) index = InstallPageIndex;
             _page = index;
             for (int i = 0; i < _nav.Count; i++) { _nav[i].Enabled = installed || i == InstallPageIndex || i == InstallPageIndex + 1; _nav[i].Selected = (i == index); _nav[i].Invalidate(); }
-            if (_play != null) _play.Text = installed ? Loc.T("JUGAR", "PLAY") : Loc.T("INSTALAR", "INSTALL");
+            if (_play != null) _play.Text = _running != null && !_running.HasExited ? Loc.T("EN JUEGO…", "PLAYING…") : installed ? Loc.T("JUGAR", "PLAY") : Loc.T("INSTALAR", "INSTALL");
             _cfg.Reload();
             _content.SuspendLayout();
             foreach (Control c in _content.Controls.Cast<Control>().ToArray()) c.Dispose();

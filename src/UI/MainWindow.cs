@@ -541,11 +541,11 @@ namespace WarioLauncher.UI
             // Botón JUGAR, abajo a la derecha: abre el juego o, si aún no está instalado, lo instala.
             _play = new Button
             {
-                Content = Loc.T("JUGAR", "PLAY"), Width = 230, FontSize = 22, FontWeight = FontWeight.Black,
+                Content = _running != null && !_running.HasExited ? Loc.T("EN JUEGO…", "PLAYING…") : Loc.T("JUGAR", "PLAY"), Width = 230, FontSize = 22, FontWeight = FontWeight.Black,
                 Background = WarioTheme.Gold, Foreground = WarioTheme.DarkText, CornerRadius = new CornerRadius(0),
                 VerticalAlignment = VerticalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Center,
                 VerticalContentAlignment = VerticalAlignment.Center,
-                IsEnabled = !Building,
+                IsEnabled = !Building && (_running == null || _running.HasExited),
             };
             // Play decides for itself whether to install, build-check or launch, so this button is
             // the same in every state.
