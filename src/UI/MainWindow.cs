@@ -259,9 +259,9 @@ namespace WarioLauncher.UI
                 string padRaw = Cfg.GetRaw("gamepad", padKey) != null ? Cfg.GetString("gamepad", padKey, "") : a.PadDefault[style];
                 var pads = Bindings.Split(padRaw);
 
-                // Despite its name, en holds the action's label in the current interface language;
-                // it is shown in the table and in the conflict messages.
-                string en = Loc.English ? a.En : a.Es;
+                // The action's label in the current interface language; it is shown in the table and
+                // in the conflict messages.
+                string actionLabel = Loc.English ? a.En : a.Es;
 
                 // Teclado: dos casillas. Escuchan mientras se espera la tecla; una tecla ya en uso no vale.
                 var k1 = new KeyCapture(keys.Count > 0 ? keys[0] : "");
@@ -279,7 +279,7 @@ namespace WarioLauncher.UI
                     // Subscribed after the save handler, so the colors are recomputed after each
                     // change has been saved.
                     kb.Changed += MarkConflicts;
-                    keyBoxes.Add((kb, en));
+                    keyBoxes.Add((kb, actionLabel));
                 }
 
                 // Mando: dos listas desplegables con la lista completa. Los valores nuevos que pudiera traer el
@@ -347,15 +347,15 @@ namespace WarioLauncher.UI
                         previous = value;
                         SavePadValues(); MarkConflicts();
                     };
-                    padBoxes.Add((c, en));
+                    padBoxes.Add((c, actionLabel));
                 }
                 // Registered under this action so that combos in other rows treat these extra
                 // inputs as taken.
-                foreach (string x in extra) padExtras.Add((x, en));
+                foreach (string x in extra) padExtras.Add((x, actionLabel));
 
                 // Las acciones con varias entradas (Analógico + cruceta de Mover) no entran en las dos listas:
                 // el resto se guarda tal cual para no tocarlo. En la tabla se ve cuánto resto hay.
-                string rowLabel = en; if (extra.Count > 0) rowLabel += "  (+" + string.Join(", ", extra.Select(x => Bindings.PadLabel(x, style))) + ")";
+                string rowLabel = actionLabel; if (extra.Count > 0) rowLabel += "  (+" + string.Join(", ", extra.Select(x => Bindings.PadLabel(x, style))) + ")";
                 p.ControlsRow(rowLabel, k1, k2, p1, p2);
             }
 
@@ -1296,7 +1296,7 @@ namespace WarioLauncher.UI
                 return false;
             }
             // Only one game ID is accepted; any other ID is named back to the user.
-            if (gameId != "RWLE01")
+            if (gameId != Port.GameId)
             {
                 await Dialogs.Info(this, Loc.T("Este disco es " + gameId + ". El port es para Wario Land: Shake It! de EE. UU. (RWLE01).",
                                                "This disc is " + gameId + ". The port is for US Wario Land: Shake It! (RWLE01)."));

@@ -172,7 +172,7 @@ public sealed class Page
         var pct = Label($"{value}%", WarioTheme.Gold);
         pct.VerticalAlignment = VerticalAlignment.Center;
         pct.Margin = new Thickness(12, 0, 0, 0);
-        var inner = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
+        var inner = new StackPanel { Orientation = Orientation.Horizontal };
         inner.Children.Add(sl);
         inner.Children.Add(pct);
 
@@ -180,20 +180,20 @@ public sealed class Page
         bool pending = false;
         // Every Value change restarts this 300 ms timer, so only the last change in a burst saves.
         // For example, changes at 0, 50 and 100 ms produce a single onChange at about 400 ms.
-        var timer = new DispatcherTimer { Interval = System.TimeSpan.FromMilliseconds(300) };
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
         timer.Tick += (_, _) =>
         {
             // Stopping in Tick makes the timer fire once per burst instead of repeating.
             timer.Stop();
             pending = false;
-            onChange((int)System.Math.Round(sl.Value));
+            onChange((int)Math.Round(sl.Value));
         };
         sl.PropertyChanged += (_, e) =>
         {
             if (e.Property != RangeBase.ValueProperty) return;
             // The percentage text updates on every change, so the display stays live while the
             // save waits.
-            pct.Text = $"{(int)System.Math.Round(sl.Value)}%";
+            pct.Text = $"{(int)Math.Round(sl.Value)}%";
             pending = true;
             timer.Stop();
             timer.Start();
@@ -202,7 +202,7 @@ public sealed class Page
         _scroll.DetachedFromVisualTree += (_, _) =>
         {
             timer.Stop();
-            if (pending) { pending = false; onChange((int)System.Math.Round(sl.Value)); }
+            if (pending) { pending = false; onChange((int)Math.Round(sl.Value)); }
         };
         Add(RowGrid(label, inner));
         // No description is passed, so this only sets the row's margin.
@@ -215,7 +215,7 @@ public sealed class Page
     /// counts as a cancel and changes nothing.
     /// </summary>
     public void Folder(string label, string value, Action<string> onSet,
-                       System.Func<string, System.Threading.Tasks.Task<string?>> pick, string desc,
+                       Func<string, Task<string?>> pick, string desc,
                        bool allowEmpty = false)
     {
         var box = new TextBox { Text = value, Width = 300 };
@@ -242,9 +242,9 @@ public sealed class Page
             Content = Loc.T("Abrir", "Open"), Margin = new Thickness(8, 0, 0, 0)
         };
         // Open does nothing when the text does not name an existing directory.
-        open.Click += (_, _) => { if (System.IO.Directory.Exists(box.Text)) Platform.OpenFolder(box.Text); };
+        open.Click += (_, _) => { if (Directory.Exists(box.Text)) Platform.OpenFolder(box.Text); };
 
-        var inner = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal };
+        var inner = new StackPanel { Orientation = Orientation.Horizontal };
         inner.Children.Add(box);
         inner.Children.Add(browse);
         inner.Children.Add(open);
@@ -268,9 +268,9 @@ public sealed class Page
     /// The WrapPanel moves buttons to a new line when the page is too narrow. Each button runs its
     /// own Action on click.
     /// </summary>
-    public void Buttons(params (string Text, System.Action Act)[] buttons)
+    public void Buttons(params (string Text, Action Act)[] buttons)
     {
-        var wrap = new WrapPanel { Orientation = Avalonia.Layout.Orientation.Horizontal,
+        var wrap = new WrapPanel { Orientation = Orientation.Horizontal,
             Margin = new Thickness(0, 4, 0, 10) };
         foreach (var (text, act) in buttons)
         {
@@ -367,16 +367,16 @@ public sealed class Page
 /// </summary>
 public static class WarioTheme
 {
-    public static readonly Avalonia.Media.Color BackC = Avalonia.Media.Color.FromRgb(0x18, 0x0E, 0x22);
-    public static readonly Avalonia.Media.Color SideC = Avalonia.Media.Color.FromRgb(0x10, 0x09, 0x18);
-    public static readonly Avalonia.Media.Color SideHoverC = Avalonia.Media.Color.FromRgb(0x26, 0x16, 0x36);
-    public static readonly Avalonia.Media.Color FieldC = Avalonia.Media.Color.FromRgb(0x2C, 0x1C, 0x3E);
-    public static readonly Avalonia.Media.Color FieldBorderC = Avalonia.Media.Color.FromRgb(0x54, 0x38, 0x70);
-    public static readonly Avalonia.Media.Color GoldC = Avalonia.Media.Color.FromRgb(0xF6, 0xC4, 0x26);
-    public static readonly Avalonia.Media.Color GoldDarkC = Avalonia.Media.Color.FromRgb(0xC4, 0x92, 0x12);
-    public static readonly Avalonia.Media.Color PurpleC = Avalonia.Media.Color.FromRgb(0x76, 0x34, 0xAA);
-    public static readonly Avalonia.Media.Color TextC = Avalonia.Media.Color.FromRgb(0xF0, 0xEA, 0xF8);
-    public static readonly Avalonia.Media.Color MutedC = Avalonia.Media.Color.FromRgb(0xA0, 0x92, 0xB6);
+    public static readonly Color BackC = Color.FromRgb(0x18, 0x0E, 0x22);
+    public static readonly Color SideC = Color.FromRgb(0x10, 0x09, 0x18);
+    public static readonly Color SideHoverC = Color.FromRgb(0x26, 0x16, 0x36);
+    public static readonly Color FieldC = Color.FromRgb(0x2C, 0x1C, 0x3E);
+    public static readonly Color FieldBorderC = Color.FromRgb(0x54, 0x38, 0x70);
+    public static readonly Color GoldC = Color.FromRgb(0xF6, 0xC4, 0x26);
+    public static readonly Color GoldDarkC = Color.FromRgb(0xC4, 0x92, 0x12);
+    public static readonly Color PurpleC = Color.FromRgb(0x76, 0x34, 0xAA);
+    public static readonly Color TextC = Color.FromRgb(0xF0, 0xEA, 0xF8);
+    public static readonly Color MutedC = Color.FromRgb(0xA0, 0x92, 0xB6);
 
     /// <summary>
     /// Each brush is created once and shared by every control that uses it.
@@ -390,23 +390,23 @@ public static class WarioTheme
     public static readonly IBrush Purple = new SolidColorBrush(PurpleC);
     public static readonly IBrush Text = new SolidColorBrush(TextC);
     public static readonly IBrush Muted = new SolidColorBrush(MutedC);
-    public static readonly IBrush Bad = new SolidColorBrush(Avalonia.Media.Color.FromRgb(0xF0, 0x60, 0x60));
-    public static readonly IBrush Good = new SolidColorBrush(Avalonia.Media.Color.FromRgb(0x78, 0xD6, 0x78));
-    public static readonly IBrush DarkText = new SolidColorBrush(Avalonia.Media.Color.FromRgb(0x28, 0x10, 0x3C));
-    public static readonly IBrush LogBack = new SolidColorBrush(Avalonia.Media.Color.FromRgb(0x0C, 0x08, 0x12));
-    public static readonly IBrush Disabled = new SolidColorBrush(Avalonia.Media.Color.FromRgb(0x5A, 0x4E, 0x6C));
+    public static readonly IBrush Bad = new SolidColorBrush(Color.FromRgb(0xF0, 0x60, 0x60));
+    public static readonly IBrush Good = new SolidColorBrush(Color.FromRgb(0x78, 0xD6, 0x78));
+    public static readonly IBrush DarkText = new SolidColorBrush(Color.FromRgb(0x28, 0x10, 0x3C));
+    public static readonly IBrush LogBack = new SolidColorBrush(Color.FromRgb(0x0C, 0x08, 0x12));
+    public static readonly IBrush Disabled = new SolidColorBrush(Color.FromRgb(0x5A, 0x4E, 0x6C));
 
     /// <summary>
     /// Avalonia tries these families in order and uses the first one installed.
     /// </summary>
-    public static readonly Avalonia.Media.FontFamily Mono =
+    public static readonly FontFamily Mono =
         new("Consolas, DejaVu Sans Mono, Liberation Mono, monospace");
 
     /// <summary>
     /// App-level resource overrides: retemplating these theme resources flows to every
     /// control that references the key.
     /// </summary>
-    public static void Apply(Avalonia.Application app)
+    public static void Apply(Application app)
     {
         // The launcher has no light mode: pin Fluent to its dark variant so the uncustomized
         // pieces (menu popups, tooltips, pickers) match the purple surfaces.
@@ -417,7 +417,7 @@ public static class WarioTheme
         app.Styles.Add(new Avalonia.Themes.Fluent.FluentTheme());
 
         // Accent, Button and ComboBox resources.
-        var res = (System.Collections.Generic.IDictionary<object, object?>)app.Resources;
+        var res = app.Resources;
         // Keys are assigned by indexer, so an existing value is overwritten rather than causing an
         // error.
         res["SystemAccentColor"] = GoldC;
@@ -459,18 +459,18 @@ public sealed class App : Application
     public override void OnFrameworkInitializationCompleted()
     {
         // UI-thread exceptions: log them, surface a dialog, keep the app alive.
-        Avalonia.Threading.Dispatcher.UIThread.UnhandledException += (_, e) =>
+        Dispatcher.UIThread.UnhandledException += (_, e) =>
         {
             // Marking the exception handled stops the dispatcher from ending the app.
             e.Handled = true;
             // The log is written next to the executable and appended to, so earlier entries are
             // kept; each entry ends with a blank line.
-            string log = System.IO.Path.Combine(System.AppContext.BaseDirectory, "launcher-error.log");
+            string log = Path.Combine(AppContext.BaseDirectory, "launcher-error.log");
             try
             {
-                System.IO.File.AppendAllText(log,
-                    $"{System.DateTime.Now:yyyy-MM-dd HH:mm:ss}  {e.Exception}"
-                    + System.Environment.NewLine + System.Environment.NewLine);
+                File.AppendAllText(log,
+                    $"{DateTime.Now:yyyy-MM-dd HH:mm:ss}  {e.Exception}"
+                    + Environment.NewLine + Environment.NewLine);
             }
             catch { }
             // The dialog appears only under the classic desktop lifetime and once a main window
