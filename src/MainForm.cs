@@ -167,7 +167,7 @@ namespace WarioLauncher
                     WorkingDirectory = _root, UseShellExecute = false, CreateNoWindow = true
                 });
                 _build.EnableRaisingEvents = true;
-                _build.Exited += (s, e) => BeginInvoke((System.Action)BuildFinished);
+                _build.Exited += (s, e) => BeginInvoke((Action)BuildFinished);
             }
             catch (Exception ex) { MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
             _play.Enabled = false;
@@ -219,11 +219,11 @@ namespace WarioLauncher
                                             : (last.Length > 0 ? Loc.T("Última compilación: ", "Last build: ") + last : "");
         }
 
-        private string _playDir { get { return _root != null ? Path.Combine(_root, "Play") : BaseDir; } }
-        private string GameExe { get { return Path.Combine(_playDir, "WarioRecomp.exe"); } }
-        private string UserData { get { return Path.Combine(_playDir, "UserData"); } }
+        private string PlayDir { get { return _root != null ? Path.Combine(_root, "Play") : BaseDir; } }
+        private string GameExe { get { return Path.Combine(PlayDir, "WarioRecomp.exe"); } }
+        private string UserData { get { return Path.Combine(PlayDir, "UserData"); } }
         private string ConfigPath { get { return Path.Combine(UserData, "Config.toml"); } }
-        private string ShortIntroFlag { get { return Path.Combine(_playDir, "short_intro.txt"); } }
+        private string ShortIntroFlag { get { return Path.Combine(PlayDir, "short_intro.txt"); } }
         private string BackupDir { get { return Path.Combine(UserData, "SaveBackups"); } }
 
         // ---------------- Shell ----------------
@@ -281,7 +281,7 @@ namespace WarioLauncher
             _side.Controls.Add(brand);
 
             FlatBtn lang = new FlatBtn(Loc.English ? "🌐  English  →  Español" : "🌐  Español  →  English", false) { AutoSize = false, Dock = DockStyle.Bottom, Height = Dpi.S(34), Font = Theme.UI(8.75F) };
-            lang.Click += (s, e) => { Loc.English = !Loc.English; _ls.Set("lang", Loc.English ? "en" : "es"); int page = _page; BeginInvoke((System.Action)(() => { BuildShell(); ShowPage(page); })); };
+            lang.Click += (s, e) => { Loc.English = !Loc.English; _ls.Set("lang", Loc.English ? "en" : "es"); int page = _page; BeginInvoke((Action)(() => { BuildShell(); ShowPage(page); })); };
             _side.Controls.Add(lang);
 
             Label ver = new Label { Dock = DockStyle.Bottom, Height = Dpi.S(26), Text = "v" + CodeVersion, ForeColor = Theme.Muted, BackColor = Theme.Side, Font = Theme.UI(8.5F), TextAlign = ContentAlignment.MiddleCenter };
@@ -361,7 +361,7 @@ namespace WarioLauncher
                 if (dest.ShowDialog(this) != DialogResult.OK) return false;
                 target = dest.SelectedPath;
             }
-            string data = DiscImport.Run(this, _playDir, file, target);
+            string data = DiscImport.Run(this, PlayDir, file, target);
             if (data == null) return false;
             Write(t => t.SetString("paths", "dvd_root", data));
             MessageBox.Show(this, Loc.T("Juego listo en " + data + ". La imagen original ya no hace falta.", "Game ready in " + data + ". The original image is no longer needed."), Text);
@@ -384,7 +384,7 @@ namespace WarioLauncher
 
         private void Reshow(int index)
         {
-            BeginInvoke((System.Action)(() => ShowPage(index)));
+            BeginInvoke((Action)(() => ShowPage(index)));
         }
 
         private void Write(Action<TomlFile> change)
@@ -630,27 +630,26 @@ namespace WarioLauncher
                 else conflictInfo.Text = "";
             };
             KeyCapture.Rejected -= _keyRejected;
-            _keyRejected = msg => warn(msg);
+            _keyRejected = warn;
             KeyCapture.Rejected += _keyRejected;
             foreach (var act in Bindings.Actions)
             {
                 // Keyboard: up to two keys per action
                 List<string> kb = _cfg.GetRaw("keyboard", act.Key) != null ? Bindings.Split(_cfg.GetString("keyboard", act.Key, "")) : Bindings.Split(act.KeyboardDefault);
                 KeyCapture k1 = new KeyCapture(kb.Count > 0 ? kb[0] : ""), k2 = new KeyCapture(kb.Count > 1 ? kb[1] : "");
-                Action<KeyCapture> saveKey = self =>
+                Action saveKeys = () =>
                 {
                     List<string> nb = new List<string>(); if (k1.Value.Length > 0) nb.Add(k1.Value); if (k2.Value.Length > 0 && k2.Value != k1.Value) nb.Add(k2.Value);
                     string joined = string.Join(",", nb.ToArray());
                     Write(t => { if (joined == act.KeyboardDefault) t.Remove("keyboard", act.Key); else t.SetString("keyboard", act.Key, joined); });
                 };
-                Action saveKeys = () => saveKey(null);
                 k1.Changed += saveKeys; k2.Changed += saveKeys;
-                string lblKeys = Loc.English ? act.En : act.Es;
+                string actionLabel = Loc.English ? act.En : act.Es;
                 foreach (KeyCapture k in new[] { k1, k2 })
                 {
                     k.Validate = name => { string o = keyConflict(k, name); return o == null ? null : Loc.T("La tecla " + name + " ya está asignada a «" + o + "». Bórrala allí primero (clic derecho).", "The " + name + " key is already assigned to “" + o + "”. Clear it there first (right-click)."); };
-                    k.Changed += () => refreshConflicts();
-                    keyBoxes.Add(new KeyValuePair<KeyCapture, string>(k, lblKeys));
+                    k.Changed += refreshConflicts;
+                    keyBoxes.Add(new KeyValuePair<KeyCapture, string>(k, actionLabel));
                 }
                 // Gamepad: two inputs per action plus any extra ones from the config
                 string padKey = styleName + "_" + act.Key;
@@ -663,14 +662,13 @@ namespace WarioLauncher
                 };
                 DarkCombo p1 = makePad(pad.Count > 0 ? pad[0] : ""), p2 = makePad(pad.Count > 1 ? pad[1] : "");
                 var extra = pad.Skip(2).ToList();
-                string padKeyFinal = styleName + "_" + act.Key;
                 Action saveBoth = () =>
                 {
                     var pb = new List<string>(); var v1 = (string)((Choice)p1.SelectedItem).Value; var v2 = (string)((Choice)p2.SelectedItem).Value;
                     if (v1.Length > 0) pb.Add(v1); if (v2.Length > 0 && v2 != v1) pb.Add(v2);
                     foreach (string x in extra) if (!pb.Contains(x)) pb.Add(x);
                     string joined = string.Join(",", pb.ToArray());
-                    Write(t => { if (joined == act.PadDefault[style]) t.Remove("gamepad", padKeyFinal); else t.SetString("gamepad", padKeyFinal, joined); });
+                    Write(t => { if (joined == act.PadDefault[style]) t.Remove("gamepad", padKey); else t.SetString("gamepad", padKey, joined); });
                 };
                 foreach (DarkCombo c in new[] { p1, p2 })
                 {
@@ -690,16 +688,16 @@ namespace WarioLauncher
                         }
                         c.Tag = v; saveBoth(); refreshConflicts();
                     };
-                    padBoxes.Add(new KeyValuePair<DarkCombo, string>(c, lblKeys));
+                    padBoxes.Add(new KeyValuePair<DarkCombo, string>(c, actionLabel));
                 }
-                foreach (string x in extra) padExtras.Add(new KeyValuePair<string, string>(x, lblKeys));
-                string lbl = Loc.English ? act.En : act.Es;
-                if (extra.Count > 0) lbl = lbl + "  (+" + string.Join(", ", extra.Select(x => Bindings.PadLabel(x, style)).ToArray()) + ")";
-                p.ControlsRow(lbl, k1, k2, p1, p2);
+                foreach (string x in extra) padExtras.Add(new KeyValuePair<string, string>(x, actionLabel));
+                string rowLabel = actionLabel;
+                if (extra.Count > 0) rowLabel = rowLabel + "  (+" + string.Join(", ", extra.Select(x => Bindings.PadLabel(x, style)).ToArray()) + ")";
+                p.ControlsRow(rowLabel, k1, k2, p1, p2);
             }
             p.Info(Loc.T("Clic en una casilla del teclado y pulsa la tecla; clic derecho la borra. Una tecla o botón ya asignado no se puede repetir. Los cambios se aplican al abrir el juego.", "Click a keyboard box and press the key; right-click clears it. A key or button already in use can't be assigned again. Changes apply when the game starts."), Theme.Muted);
             conflictInfo = p.Info(" ", Theme.Muted);
-            refreshConflicts.Invoke();
+            refreshConflicts();
             p.Buttons(new KeyValuePair<string, Action>(Loc.T("Restaurar teclado", "Reset keyboard"), () => { Write(t => { foreach (Bindings.Action a in Bindings.Actions) t.Remove("keyboard", a.Key); }); Reshow(5); }), new KeyValuePair<string, Action>(Loc.T("Restaurar mando", "Reset gamepad"), () => { Write(t => { foreach (Bindings.Action a in Bindings.Actions) t.Remove("gamepad", styleName + "_" + a.Key); }); Reshow(5); }));
             return p;
         }
@@ -745,14 +743,14 @@ namespace WarioLauncher
                 ShowPage(4);
                 return;
             }
-            try { File.Delete(Path.Combine(_playDir, "autoexit.txt")); } catch { }
+            try { File.Delete(Path.Combine(PlayDir, "autoexit.txt")); } catch { }
             if (_ls.GetBool("backup_on_start", true)) BackupSaves();
             try
             {
-                _running = Process.Start(new ProcessStartInfo(GameExe) { WorkingDirectory = _playDir, UseShellExecute = false });
+                _running = Process.Start(new ProcessStartInfo(GameExe) { WorkingDirectory = PlayDir, UseShellExecute = false });
                 if (_running == null) return;
                 _running.EnableRaisingEvents = true;
-                _running.Exited += (s, e) => BeginInvoke((System.Action)(() =>
+                _running.Exited += (s, e) => BeginInvoke((Action)(() =>
                 {
                     _play.Enabled = true; _play.Text = Loc.T("JUGAR", "PLAY");
                     if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
@@ -877,7 +875,7 @@ namespace WarioLauncher
                 dynamic sh = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
                 dynamic link = sh.CreateShortcut(lnk);
                 link.TargetPath = Application.ExecutablePath;
-                link.WorkingDirectory = _playDir;
+                link.WorkingDirectory = PlayDir;
                 link.IconLocation = (File.Exists(GameExe) ? GameExe : Application.ExecutablePath) + ",0";
                 link.Description = "Wario Land: Shake It! (WarioRecomp)";
                 link.Save();
@@ -902,11 +900,11 @@ namespace WarioLauncher
         {
             _ls.Set("lang", (string)v);
             Loc.English = (string)v == "en";
-            BeginInvoke((System.Action)(() => { BuildShell(); ShowPage(6); }));
+            BeginInvoke((Action)(() => { BuildShell(); ShowPage(6); }));
         }
 
         private void SetCloseOnStart(bool v) { _ls.SetBool("close_on_start", v); }
-        private void OpenPlayFolder() { OpenFolder(_playDir); }
+        private void OpenPlayFolder() { OpenFolder(PlayDir); }
         private void OpenConfig() { OpenFile(ConfigPath); }
         private void OpenLogsFolder() { OpenFolder(Path.Combine(UserData, "Logs")); }
 
@@ -952,7 +950,7 @@ namespace WarioLauncher
         private string RawUrl { get { return _ls.Get("raw_url", "https://raw.githubusercontent.com/"); } }
         private string WebUrl { get { return _ls.Get("web_url", "https://github.com/"); } }
         private string LocalManifest { get { return _root != null ? Path.Combine(_root, "version.json") : null; } }
-        private string BuiltFile { get { return Path.Combine(_playDir, "built_version.txt"); } }
+        private string BuiltFile { get { return Path.Combine(PlayDir, "built_version.txt"); } }
 
         // Tiny JSON reader for the manifest's flat string fields.
         private static string JsonField(string json, string name)
@@ -987,7 +985,7 @@ namespace WarioLauncher
 
         private void SaveBuiltVersion()
         {
-            try { Directory.CreateDirectory(_playDir); File.WriteAllText(BuiltFile, CodeVersion.ToString()); } catch { }
+            try { Directory.CreateDirectory(PlayDir); File.WriteAllText(BuiltFile, CodeVersion.ToString()); } catch { }
         }
 
         private bool NeedsRebuild { get { return File.Exists(GameExe) && BuiltVersion < CodeVersion; } }
@@ -1008,10 +1006,10 @@ namespace WarioLauncher
             return c;
         }
 
-        private System.Threading.Tasks.Task<string> FetchRemoteManifest()
+        private Task<string> FetchRemoteManifest()
         {
             string url = RawUrl + UpdateRepo + "/main/version.json";
-            return System.Threading.Tasks.Task.Run(() => { try { using (WebClient c = NewClient()) return c.DownloadString(url); } catch { return null; } });
+            return Task.Run(() => { try { using (WebClient c = NewClient()) return c.DownloadString(url); } catch { return null; } });
         }
 
         private void BackgroundUpdateCheck()
@@ -1021,7 +1019,7 @@ namespace WarioLauncher
             {
                 string json = t.Result;
                 if (json == null || Ver(JsonField(json, "version")) <= CodeVersion) return;
-                BeginInvoke((System.Action)(() =>
+                BeginInvoke((Action)(() =>
                 {
                     if (Building) return;
                     if (MessageBox.Show(this, Loc.T("Hay una versión nueva: ", "A new version is available: ") + JsonField(json, "version") + "\n\n" + Loc.T("¿Abrir la página de instalación para actualizar?", "Open the Install page to update?"), Text, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
@@ -1033,7 +1031,7 @@ namespace WarioLauncher
         private void CheckAndUpdate()
         {
             if (Building) return;
-            FetchRemoteManifest().ContinueWith(t => BeginInvoke((System.Action)(() =>
+            FetchRemoteManifest().ContinueWith(t => BeginInvoke((Action)(() =>
             {
                 string json = t.Result;
                 if (json == null) { MessageBox.Show(this, Loc.T("No se pudo consultar las actualizaciones (¿sin internet?).", "Could not check for updates (offline?)."), Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
@@ -1057,7 +1055,7 @@ namespace WarioLauncher
                 int n = ApplyZip(tmp);
                 string launcherNote = UpdateLauncherBinary();
                 return Tuple.Create(n, launcherNote);
-            }).ContinueWith(t => BeginInvoke((System.Action)(() =>
+            }).ContinueWith(t => BeginInvoke((Action)(() =>
             {
                 Cursor = Cursors.Default;
                 try { File.Delete(tmp); } catch { }
@@ -1074,7 +1072,7 @@ namespace WarioLauncher
         // Starts the launcher exe from its location again and closes this one.
         private void ReopenLauncher()
         {
-            try { Process.Start(new ProcessStartInfo(typeof(MainForm).Assembly.Location) { WorkingDirectory = _playDir, UseShellExecute = false }); }
+            try { Process.Start(new ProcessStartInfo(typeof(MainForm).Assembly.Location) { WorkingDirectory = PlayDir, UseShellExecute = false }); }
             catch { return; }
             Close();
         }
@@ -1140,7 +1138,7 @@ namespace WarioLauncher
 
         private static bool Same(string path, byte[] data)
         {
-            try { FileInfo f = new FileInfo(path); if (f.Length != data.Length) return false; return System.Linq.Enumerable.SequenceEqual(File.ReadAllBytes(path), data); }
+            try { FileInfo f = new FileInfo(path); if (f.Length != data.Length) return false; return File.ReadAllBytes(path).SequenceEqual(data); }
             catch { return false; }
         }
 
@@ -1150,7 +1148,7 @@ namespace WarioLauncher
             string msg = Loc.T("Archivos actualizados: ", "Files updated: ") + files + "\n" + Loc.T("Versión: ", "Version: ") + CodeVersion + "\n\n" +
                          (quick ? Loc.T("Basta una recompilación rápida (unos minutos).", "A quick rebuild is enough (a few minutes).") : Loc.T("Hay que traducir y compilar todo de nuevo (15 a 45 minutos).", "Everything must be translated and built again (15 to 45 minutes).")) +
                          "\n\n" + Loc.T("¿Recompilar ahora?", "Rebuild now?");
-            ShowPage(7);
+            ShowPage(InstallPageIndex);
             DialogResult r = MessageBox.Show(this, msg, Text, MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (r == DialogResult.Yes) StartBuild(quick);
             else if (_reopenAfterBuild) ReopenLauncher();
