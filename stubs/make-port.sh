@@ -1,5 +1,5 @@
 #!/bin/bash
-# Lays out a stand-in for the port folder the launchers live in (JOBS.md "Where the launcher lives"):
+# Lays out a stand-in for the port folder the launchers live in:
 #   make-port.sh [--built] [--fail] [--launcher-a A_BUILD_DIR] [--launcher-b B_EXE_DIR] [--ps PS_DIR] DIR
 # DIR gets tools/build-wario.sh and .ps1 (the stand-in build), tools/game-standin.sh + tools/game-names (what the
 # build writes into Play/), version.json (1.2.0), Play/UserData/. --built adds what a previous build leaves: the game

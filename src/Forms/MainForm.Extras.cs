@@ -1,5 +1,4 @@
-// Members MainForm.cs calls and did not hold: the intro combo (Home and Game pages) and the Advanced page, the page
-// the helpers under "Extras" in MainForm.cs were written for.
+// The intro combo (Home and Game pages) and the Advanced page, built on the helpers under "Extras" in MainForm.cs.
 using System;
 using System.Collections.Generic;
 using System.IO;

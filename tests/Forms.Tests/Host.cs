@@ -1,6 +1,6 @@
-// B's jobs on the host stand-ins of stubs/: the build through the PowerShell stand-in (4: jobs 6, 7, 8, 21), disc
-// import through stubs/nodtool and images of stubs/make-disc.py (5), updates and the nodtool download from the
-// GitHub stand-in stubs/github.py (6). stubs/bin (explorer.exe, taskkill) goes first on PATH.
+// B's jobs on the host stand-ins of stubs/: the build through the PowerShell stand-in (build, cancel, logs, folders),
+// disc import through stubs/nodtool and images of stubs/make-disc.py, updates and the nodtool download from the
+// GitHub stand-in stubs/github.py. stubs/bin (explorer.exe, taskkill) goes first on PATH.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -101,7 +101,7 @@ public class Host : H
 
     List<string> Import(string image, params DialogResult[] a) { if (F == null) Open(); return Answer(() => _data = DiscImport.Run(F, Play, image, Tmp), a); }
 
-    // ---- issue 4: build, cancel, logs ----
+    // ---- build, cancel, logs ----
 
     [Fact]
     public void Rebuild_ShowsLinesLive_SavesBuiltVersion()
@@ -163,7 +163,7 @@ public class Host : H
         Assert.Contains("explorer.exe: " + Path.Combine(Root, "build-logs") + "\n", Read(Desk));
     }
 
-    // ---- issue 5: disc import through stubs/nodtool ----
+    // ---- disc import through stubs/nodtool ----
 
     [Fact]
     public void Disc_Rwle01_ExtractedIntoData_ThenRefusedByMainDolCheck()
@@ -206,7 +206,7 @@ public class Host : H
         Assert.Null(_data);
     }
 
-    // ---- issue 6: updates from the GitHub stand-in ----
+    // ---- updates from the GitHub stand-in ----
 
     [Fact]
     public void Update_Newer_NotesAsked_WritesOnlyChangedFiles_OffersRebuild()

@@ -1,5 +1,5 @@
-// One test per job of B (JOBS.md 1, 2, 11-18), then its rules: refusals in the Controls table, backups, the old
-// TomlFile. Jobs on the host stand-ins (build, disc import, updates) are in Host.cs.
+// One test per job of B (start, language, the settings pages), then its rules: refusals in the Controls table,
+// backups, the old TomlFile. Jobs on the host stand-ins (build, disc import, updates) are in Host.cs.
 using System;
 using System.Collections.Generic;
 using System.IO;

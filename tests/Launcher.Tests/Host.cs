@@ -1,5 +1,5 @@
 // A's jobs on the host stand-ins of stubs/ (a port from make-port.sh, its build, xdg-open, nodtool, github.py), through
-// MainWindow: build, cancel and Logs (issue 4), disc import (issue 5), updates and the nodtool download (issue 6).
+// MainWindow: build, cancel and Logs, disc import, updates and the nodtool download.
 // The file and folder pickers are answered by a storage provider bound in Avalonia's locator, fed from Picks.
 using System.Diagnostics;
 using System.Net;
