@@ -769,13 +769,13 @@ namespace WarioLauncher
             try
             {
                 string mode = _cfg.GetString("video", "display_mode", "borderless");
-                string ws = mode == "windowed" ? Loc.T("Ventana", "Windowed") : (mode == "exclusive" ? Loc.T("Pantalla completa", "Fullscreen") : Loc.T("Sin bordes", "Borderless"));
+                string modeText = mode == "windowed" ? Loc.T("Ventana", "Windowed") : (mode == "exclusive" ? Loc.T("Pantalla completa", "Fullscreen") : Loc.T("Sin bordes", "Borderless"));
                 double mult = _cfg.GetDouble("video", "resolution_multiplier", 2.25);
                 string res = mult <= 0 ? Loc.T("resolución automática", "auto resolution") : ((int)Math.Round(480 * mult) + "p");
                 int aspect = _cfg.GetInt("video", "aspect_mode", 2);
                 string ar = aspect == 3 ? "2.39:1" : (aspect == 1 ? "16:9" : (aspect == 0 ? "4:3" : Loc.T("llenar", "fill")));
                 string intro = File.Exists(ShortIntroFlag) ? Loc.T("intro corta", "short intro") : Loc.T("intro saltable", "skippable intro");
-                _status.Text = res + "  ·  " + ar + "  ·  " + ws + "  ·  " + intro;
+                _status.Text = res + "  ·  " + ar + "  ·  " + modeText + "  ·  " + intro;
             }
             catch { _status.Text = ""; }
         }

@@ -872,9 +872,9 @@ namespace WarioLauncher.UI
                     v => Write(t => t.SetString("video", "graphics_api", (string)v)), 300), null);
 
             var compat = new[] { new Choice(Loc.T("Automático", "Automatic"), 0), new Choice(Loc.T("Activado", "On"), 1), new Choice(Loc.T("Desactivado", "Off"), 2) };
-            int cc = Cfg.GetInt("video", "gpu_compat", 0);
+            int gpuCompat = Cfg.GetInt("video", "gpu_compat", 0);
             p.Row(Loc.T("Compatibilidad de GPU", "GPU compatibility"),
-                Combo(compat, compat.FirstOrDefault(c => (int)c.Value == cc) ?? compat[0],
+                Combo(compat, compat.FirstOrDefault(c => (int)c.Value == gpuCompat) ?? compat[0],
                     v => Write(t => t.SetInt("video", "gpu_compat", (int)v)), 300),
                 Loc.T("Solo si ves gráficos rotos.", "Only if you see broken graphics."));
             p.Check(Loc.T("No esperar a los shaders nuevos", "Don't wait for new shaders"), Cfg.GetBool("video", "skip_unready_pipelines", true),
